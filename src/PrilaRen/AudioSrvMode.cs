@@ -1,0 +1,10 @@
+namespace PrilaRen
+{
+    /// <summary>
+    /// How the installer handles the audio service; the metadata's default is StopStartBeginEnd.
+    /// </summary>
+    public enum AudioSrvMode
+    {
+        StopStartBeginEnd
+    }
+}

@@ -61,9 +61,6 @@ namespace PrilaRen
                 SetText("TextBlockProduct", PrilaRen.Localization.LocalizationManager.Get("Product") + " " + String.Join(", ", App.InstallerMetadataFromEmbedded.ProductIds));
             // The version line is always shown, even when the product line is collapsed.
             SetText("TextBlockVersion", PrilaRen.Localization.LocalizationManager.Get("Version") + " " + App.InstallerMetadataFromEmbedded.Version);
-
-            // Close the application when CloseButton is clicked
-            CloseButton.Click += (s, e) => System.Windows.Application.Current.Shutdown();
         }
 
         // Virtual property for the title of the page

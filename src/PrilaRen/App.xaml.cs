@@ -29,7 +29,7 @@ namespace PrilaRen
         public static string InstallerTempDir { get; private set; }
         public static string InstallerPayloadDir => Path.Combine(InstallerTempDir, "Payload");
         // The dorvetro.log ending names this log's tab "Main Log" in the HTML log.
-        public static string LogPathApp => Path.Combine(InstallerTempDir, InstallerMetadataFromEmbedded.LogName + ".dorvetro.log");
+        public static string LogPathApp => Path.Combine(InstallerTempDir, InstallerMetadataFromEmbedded?.LogName + ".dorvetro.log");
         public static string LogPathHtml => Path.ChangeExtension(LogPathApp, ".html");
 
         private static readonly object logLock = new object();
@@ -38,12 +38,12 @@ namespace PrilaRen
         {
             InstallerMetadataFromEmbedded = InstallerMetadataConfig.Load();
             StartTime = DateTime.Now.TimeOfDay;
-            InstallerTempDir = Path.Combine(Path.GetTempPath(), $"{InstallerMetadataFromEmbedded.LogName}_{DateTime.Now:yyyyMMdd_HHmmss}");
+            InstallerTempDir = Path.Combine(Path.GetTempPath(), $"{InstallerMetadataFromEmbedded?.LogName}_{DateTime.Now:yyyyMMdd_HHmmss}");
             Directory.CreateDirectory(InstallerTempDir);
             Logger = new Logger(LogPathApp);
 
             Product.Detect(InstallerMetadataFromEmbedded);
-            Logger.WriteLine($"Installed version: {Product.InstalledVersion ?? "(none)"}, offered version: {InstallerMetadataFromEmbedded.Version}");
+            Logger.WriteLine($"Installed version: {Product.InstalledVersion ?? "(none)"}, offered version: {InstallerMetadataFromEmbedded?.Version}");
 
             new MainWindow().Show();
         }
@@ -109,7 +109,7 @@ namespace PrilaRen
             {
                 var logFiles = Directory.GetFiles(InstallerTempDir, "*.log");
                 var exporter = new Utils.LogHtmlExporter(logFiles, Path.Combine(InstallerPayloadDir, "log-colors.json"));
-                exporter.Export(InstallerMetadataFromEmbedded.LogName, LogPathHtml);
+                exporter.Export(InstallerMetadataFromEmbedded?.LogName, LogPathHtml);
             }
             catch (Exception ex)
             {

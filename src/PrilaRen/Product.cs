@@ -27,7 +27,7 @@ namespace PrilaRen
                 {
                     using (var entry = uninstallKey.OpenSubKey(name))
                     {
-                        if (entry != null && string.Equals(entry.GetValue("DisplayName") as string, metadata.ProductName, StringComparison.OrdinalIgnoreCase))
+                        if (entry?.GetValue("DisplayName") is string displayName && string.Equals(displayName, metadata?.ProductName, StringComparison.OrdinalIgnoreCase))
                         {
                             IsInstalled = true;
                             InstalledVersion = entry.GetValue("DisplayVersion") as string;
@@ -38,7 +38,7 @@ namespace PrilaRen
             }
 
             // Only the first three parts count as the same version; the fourth is the build.
-            bool bothParsed = Version.TryParse(InstalledVersion ?? "", out var installed) & Version.TryParse(metadata.Version ?? "", out var offered);
+            bool bothParsed = Version.TryParse(InstalledVersion ?? "", out var installed) & Version.TryParse(metadata?.Version ?? "", out var offered);
             SameMajMinRevVersion = bothParsed && installed.Major == offered.Major && installed.Minor == offered.Minor && installed.Build == offered.Build;
             UpgradeAvailable = IsInstalled && bothParsed && !SameMajMinRevVersion && offered > installed;
         }

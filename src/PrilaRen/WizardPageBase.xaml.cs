@@ -55,12 +55,12 @@ namespace PrilaRen
             SetText("TextBlockTitle", title ?? string.Empty);
 
             // version from metadata
-            if (App.InstallerMetadataFromEmbedded.ProductIds == null || App.InstallerMetadataFromEmbedded.ProductIds.Length == 0 || App.InstallerMetadataFromEmbedded.ProductIds[0] == "msstore")
+            if (App.InstallerMetadataFromEmbedded?.ProductIds == null || App.InstallerMetadataFromEmbedded.ProductIds.Length == 0 || App.InstallerMetadataFromEmbedded.ProductIds[0] == "msstore")
                 TextBlockProduct.Visibility = Visibility.Collapsed;
             else
                 SetText("TextBlockProduct", PrilaRen.Localization.LocalizationManager.Get("Product") + " " + String.Join(", ", App.InstallerMetadataFromEmbedded.ProductIds));
             // The version line is always shown, even when the product line is collapsed.
-            SetText("TextBlockVersion", PrilaRen.Localization.LocalizationManager.Get("Version") + " " + App.InstallerMetadataFromEmbedded.Version);
+            SetText("TextBlockVersion", PrilaRen.Localization.LocalizationManager.Get("Version") + " " + App.InstallerMetadataFromEmbedded?.Version);
         }
 
         // Virtual property for the title of the page

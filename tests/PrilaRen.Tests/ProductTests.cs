@@ -42,6 +42,17 @@ namespace PrilaRen.Tests
         }
 
         [Fact]
+        public void NoMetadataMatchesNoEntryWithoutAName()
+        {
+            Registry.LocalMachine.CreateSubKey(UninstallKeyPath + @"\" + productName).Dispose();
+
+            Product.Detect(null);
+
+            Assert.False(Product.IsInstalled);
+            Assert.False(Product.SameMajMinRevVersion);
+        }
+
+        [Fact]
         public void SameFirstThreePartsIsTheSameVersion()
         {
             Install("2.3.4.1");

@@ -217,7 +217,7 @@ namespace PrilaRen
                         string msg = box.Message ?? string.Empty;
                         // Links are measured as the file name they display, not as the raw tag
                         // text.
-                        string stripped = System.Text.RegularExpressions.Regex.Replace(msg, @"<a>(.*?)</a>", m => System.IO.Path.GetFileName(m.Groups[1].Value));
+                        string stripped = System.Text.RegularExpressions.Regex.Replace(msg, @"<a>(.*?)</a>", m => System.IO.Path.GetFileName(m.Groups[1].Value), System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
 
                         string[] lines = stripped.Replace("\r\n", "\n").Split('\n');
                         double maxLine = 0;
@@ -321,8 +321,9 @@ namespace PrilaRen
             }
             else
             {
-                // Allow wrapping naturally; show a horizontal scroll bar only when wrapping is off.
-                rich.Document.PageWidth = double.NaN;
+                // Allow wrapping naturally; when wrapping is off, the same wide page as above keeps
+                // lines whole and a horizontal scroll bar shows.
+                rich.Document.PageWidth = wrapText ? double.NaN : 2000;
                 rich.HorizontalScrollBarVisibility = wrapText ? System.Windows.Controls.ScrollBarVisibility.Disabled : System.Windows.Controls.ScrollBarVisibility.Auto;
             }
         }

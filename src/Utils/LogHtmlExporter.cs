@@ -83,9 +83,11 @@ namespace Utils
             sb.AppendLine("<div>");
             int tabIdx = 0;
             List<string> orderedFiles = new List<string>();
+            // The passes below take files out of this copy, so _filePaths stays whole for another Export.
+            List<string> filePaths = new List<string>(_filePaths);
 
             // 1. "upgrade", "rollback" 둘 다 포함하지 않는 파일
-            foreach (var filePath in new List<string>(_filePaths))
+            foreach (var filePath in new List<string>(filePaths))
             {
                 string fileName = Path.GetFileName(filePath);
                 // The first pass takes files whose names contain neither "rollback" nor "upgrade";
@@ -102,13 +104,13 @@ namespace Utils
                     orderedFiles.Add(filePath);
                     // Removing the path here is what stops a file containing both "upgrade" and
                     // "rollback" from getting a second tab in the rollback pass.
-                    _filePaths.Remove(filePath);
+                    filePaths.Remove(filePath);
                     tabIdx++;
                 }
             }
 
             // 2. "upgrade"가 들어간 파일
-            foreach (var filePath in new List<string>(_filePaths))
+            foreach (var filePath in new List<string>(filePaths))
             {
                 string fileName = Path.GetFileName(filePath);
                 if (fileName.IndexOf("upgrade", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -116,13 +118,13 @@ namespace Utils
                     string tabName = GetTabName(fileName, tabIdx);
                     sb.AppendFormat("<div class='tab' onclick='showTab({0})'>{1}</div>", tabIdx, tabName);
                     orderedFiles.Add(filePath);
-                    _filePaths.Remove(filePath);
+                    filePaths.Remove(filePath);
                     tabIdx++;
                 }
             }
 
             // 3. "rollback"이 들어간 나머지 파일
-            foreach (var filePath in new List<string>(_filePaths))
+            foreach (var filePath in new List<string>(filePaths))
             {
                 string fileName = Path.GetFileName(filePath);
                 if (fileName.IndexOf("rollback", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -130,7 +132,7 @@ namespace Utils
                     string tabName = GetTabName(fileName, tabIdx);
                     sb.AppendFormat("<div class='tab' onclick='showTab({0})'>{1}</div>", tabIdx, tabName);
                     orderedFiles.Add(filePath);
-                    _filePaths.Remove(filePath);
+                    filePaths.Remove(filePath);
                     tabIdx++;
                 }
             }
@@ -149,7 +151,7 @@ namespace Utils
                     List<string> lineList = new List<string>();
                     string l;
                     while ((l = sr.ReadLine()) != null)
-                        lineList.Add(l.Replace("'", "\""));
+                        lineList.Add(l);
                     lines = lineList.ToArray();
                 }
 
@@ -203,10 +205,9 @@ namespace Utils
                 {
                     if (!string.IsNullOrEmpty(rule.Expression) && !string.IsNullOrEmpty(rule.Color))
                     {
-                        // Rules apply in sequence to the already-modified line, so a later rule
-                        // can match inside span markup added by an earlier one.
-                        var regexExpr = new Regex(rule.Expression);
-                        line = regexExpr.Replace(line, m => $"<span style='color:{rule.Color};'>{m.Value}</span>");
+                        // Rules apply in sequence to the already-modified line; ColorMatches keeps
+                        // a later rule out of the span markup added by an earlier one.
+                        line = ColorMatches(line, rule.Expression, RegexOptions.None, rule.Color);
                     }
                 }
             }
@@ -214,10 +215,10 @@ namespace Utils
             // 2. 날짜/시간 패턴에 DateTimeColor 적용
             if (!string.IsNullOrEmpty(_colorConfig?.DateTimeColor))
             {
-                var dtRegex = new Regex(@"(\d{1,2}:\d{2}:\d{2}:\d{3}|\d{1,2}/\d{1,2}/\d{4}\s+\d{1,2}:\d{2}:\d{2}\s*(AM|PM)?)");
-                // $0 inserts the whole match, so both the clock form such as 10:24:19:140 and the
-                // date form such as 7/24/2025 2:15:04 PM are wrapped whole.
-                line = dtRegex.Replace(line, $"<span style='color:{_colorConfig.DateTimeColor};'>$0</span>");
+                var dtPattern = @"(\d{1,2}:\d{2}:\d{2}:\d{3}|\d{1,2}/\d{1,2}/\d{4}\s+\d{1,2}:\d{2}:\d{2}\s*(AM|PM)?)";
+                // The whole match is wrapped, so both the clock form such as 10:24:19:140 and the
+                // date form such as 7/24/2025 2:15:04 PM are coloured whole.
+                line = ColorMatches(line, dtPattern, RegexOptions.None, _colorConfig.DateTimeColor);
             }
 
             // 3. WordColors: 단어 치환/색상 적용
@@ -229,16 +230,19 @@ namespace Utils
                 {
                     var wordPattern = Regex.Escape(kv.Key);
                     var color = kv.Value;
-                    line = Regex.Replace(
-                        line,
-                        @"\b" + wordPattern + @"\b",
-                        $"<span style='color:{color};'>$0</span>",
-                        RegexOptions.IgnoreCase
-                    );
+                    line = ColorMatches(line, @"\b" + wordPattern + @"\b", RegexOptions.IgnoreCase, color);
                 }
             }
 
             return line;
+        }
+
+        // Markup already in the line (tags from earlier rules, numeric entities from encoding) is
+        // matched first and kept as it is, so a rule wraps only the log's own text.
+        private static string ColorMatches(string line, string pattern, RegexOptions options, string color)
+        {
+            return Regex.Replace(line, @"(?<markup><[^>]*>|&#\d+;)|" + pattern,
+                m => m.Groups["markup"].Success ? m.Value : $"<span style='color:{color};'>{m.Value}</span>", options);
         }
 
         // 라인별 색상 결정 함수

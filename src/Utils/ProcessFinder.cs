@@ -34,6 +34,12 @@ namespace Utils
                 {
                     // 권한 부족이나 접근 불가 등 예외는 무시
                 }
+                finally
+                {
+                    // Only the matches are handed on; every other process's handle is released here.
+                    if (!list.Contains(p))
+                        p.Dispose();
+                }
             }
 
             // The returned Process objects are not disposed here; ownership passes to the caller.
@@ -52,8 +58,10 @@ namespace Utils
                 // WMI 쿼리: 모든 프로세스의 ProcessId 와 ExecutablePath 가져오기
                 using (var searcher = new ManagementObjectSearcher(
                            "SELECT ProcessId, ExecutablePath FROM Win32_Process"))
+                using (var results = searcher.Get())
                 {
-                    foreach (ManagementObject mo in searcher.Get())
+                    foreach (ManagementObject mo in results)
+                    using (mo)
                     {
                         // ExecutablePath is null for processes WMI cannot read, so those are
                         // skipped without opening a handle.

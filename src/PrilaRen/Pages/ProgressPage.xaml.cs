@@ -230,14 +230,14 @@ namespace PrilaRen.Pages
             percent = Math.Max(0, Math.Min(100, percent));
             // The 0-1000 value is truncated to a whole percent, so 905 becomes 90 and the fill
             // restarts from 900.
-            int currentPercent = (int)(progressBar.Value * 100 / 1000.0);
+            int currentPercent = (int)(progressBar.Value * 100 / _progressBarMax);
             var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
             int startPercent = currentPercent;
             int targetPercent = percent;
             int startValue = (int)(_progressBarMax * startPercent / 100.0);
             int targetValue = (int)(_progressBarMax * targetPercent / 100.0);
             _progressValue = startValue;
-            progressBar.Maximum = 1000;
+            progressBar.Maximum = _progressBarMax;
             progressBar.Value = startValue;
             _progressTimer = new DispatcherTimer
             {
@@ -276,7 +276,7 @@ namespace PrilaRen.Pages
             int startValue = (int)(_progressBarMax * startPercent / 100.0);
             int targetValue = (int)(_progressBarMax * targetPercent / 100.0);
             _progressValue = startValue;
-            progressBar.Maximum = 1000;
+            progressBar.Maximum = _progressBarMax;
             progressBar.Value = startValue;
             // Any running animation is stopped first, so only one timer drives the bar.
             _progressTimer?.Stop();

@@ -108,8 +108,7 @@ namespace PrilaRen.Pages
                 {
                     try
                     {
-                        int pid = exeProccessId;
-                        Process process = Process.GetProcessById(pid);
+                        Process process = Process.GetProcessById(exeProccessId);
                         process.Kill();
                     }
                     catch (Exception ex)
@@ -232,10 +231,8 @@ namespace PrilaRen.Pages
             // restarts from 900.
             int currentPercent = (int)(progressBar.Value * 100 / _progressBarMax);
             var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
-            int startPercent = currentPercent;
-            int targetPercent = percent;
-            int startValue = (int)(_progressBarMax * startPercent / 100.0);
-            int targetValue = (int)(_progressBarMax * targetPercent / 100.0);
+            int startValue = (int)(_progressBarMax * currentPercent / 100.0);
+            int targetValue = (int)(_progressBarMax * percent / 100.0);
             _progressValue = startValue;
             progressBar.Maximum = _progressBarMax;
             progressBar.Value = startValue;
@@ -310,7 +307,6 @@ namespace PrilaRen.Pages
             //main uninstall if product existing version is installed
             int exitCode = -1;
 
-            bool isInstalled = Product.IsInstalled;
             bool isSame = Product.SameMajMinRevVersion;
             // A same major/minor/revision version turns the main phase into uninstall, and in that
             // case no options run.

@@ -26,7 +26,7 @@ namespace PrilaRen.Pages
         /// Process id reported by the payload runners for the step now running. 0 means none was
         /// reported, and Cancel kills only when it is positive.
         /// </summary>
-        private int exeProccessId = 0;
+        private int exeProcessId = 0;
         private int _progressValue = 0;
 
         private DispatcherTimer _progressTimer;
@@ -104,18 +104,18 @@ namespace PrilaRen.Pages
             {
                 // Only the most recently reported child process is killed. The shutdown below runs
                 // whether or not the kill succeeds.
-                if (exeProccessId > 0)
+                if (exeProcessId > 0)
                 {
                     try
                     {
-                        Process process = Process.GetProcessById(exeProccessId);
+                        Process process = Process.GetProcessById(exeProcessId);
                         process.Kill();
                     }
                     catch (Exception ex)
                     {
                         // The process may already have exited; the failure is logged and
                         // cancelling still goes ahead.
-                        App.Logger.WriteLine($"Error killing process {exeProccessId}: {ex.Message}");
+                        App.Logger.WriteLine($"Error killing process {exeProcessId}: {ex.Message}");
                     }
                 }
                 ExitCode = App.INSTALLER_USER_CANCEL;
@@ -321,7 +321,7 @@ namespace PrilaRen.Pages
             // the sequence starts from success.
             if (App.PayloadActionsFromEmbedded.type == "general" && Product.UpgradeAvailable)
             {
-                exitCode = await pa.UninstallExisting(productVersionInstalled, actionsBaseDir, actionsBaseDir, logPath, App.SafeLog, id => exeProccessId = id).ConfigureAwait(false);
+                exitCode = await pa.UninstallExisting(productVersionInstalled, actionsBaseDir, actionsBaseDir, logPath, App.SafeLog, id => exeProcessId = id).ConfigureAwait(false);
             }
             else if (exitCode == -1)
             {
@@ -363,7 +363,7 @@ namespace PrilaRen.Pages
             // Execute main phase. Stop on failure.
             if (exitCode == App.INSTALLER_SUCCESS)
             {
-                exitCode = await pa.ExecutePhaseAsync(phase, actionsBaseDir, actionsBaseDir, logPath, App.SafeLog, id => exeProccessId = id).ConfigureAwait(false);
+                exitCode = await pa.ExecutePhaseAsync(phase, actionsBaseDir, actionsBaseDir, logPath, App.SafeLog, id => exeProcessId = id).ConfigureAwait(false);
             }
 
             if (exitCode == App.INSTALLER_SUCCESS && postActionsOptions != null && postActionsOptions.Length > 0)
@@ -409,7 +409,7 @@ namespace PrilaRen.Pages
                     actionsBaseDir,
                     logPath,
                     App.SafeLog,
-                    id => exeProccessId = id
+                    id => exeProcessId = id
                 ).ConfigureAwait(false);
 
                 if (optionExitCode != App.INSTALLER_SUCCESS)

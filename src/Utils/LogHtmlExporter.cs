@@ -141,11 +141,11 @@ namespace Utils
 
             for (int fileIdx = 0; fileIdx < orderedFiles.Count; fileIdx++)
             {
-                string logFilePath2 = orderedFiles[fileIdx];
+                string logFilePath = orderedFiles[fileIdx];
                 string[] lines;
                 // FileShare.ReadWrite lets the log be read while the installer still has it open
                 // for writing.
-                using (var fs = new FileStream(logFilePath2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var fs = new FileStream(logFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var sr = new StreamReader(fs, Encoding.UTF8))
                 {
                     List<string> lineList = new List<string>();
